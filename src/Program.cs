@@ -52,7 +52,7 @@ internal class Program
         {
             TargetDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName),
             TempDir = Path.GetTempPath() + "FavPetLauncher",
-            ServerUrl = "https://launcher-updates.example/launcher/"
+            ServerUrl = Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "https://launcher-updates.example/launcher/"
         };
     }
 
