@@ -44,10 +44,10 @@ fresh update
 serve
 echo "old" >"$case/install/changelog.txt"
 cp "$(command -v sleep)" "$case/WelneVelLauncher.Desktop"
-"$case/WelneVelLauncher.Desktop" 60 & launcher=$!
+("$case/WelneVelLauncher.Desktop" 60; exit $?) 2>/dev/null & launcher=$!
 out=$(updater plain)
-{ kill $launcher; wait $launcher; status=$?; } 2>/dev/null
-expect "running launcher killed" [ $status = 137 ]
+kill $launcher 2>/dev/null; wait $launcher
+expect "running launcher killed" [ $? = 137 ]
 for f in changelog.txt assets/news.txt; do
   expect "$f updated" cmp -s "$case/www/launcher/$f" "$case/install/$f"
   expect "$f reported" has "Обновлён: $f"
