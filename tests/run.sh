@@ -65,6 +65,7 @@ out=$(updater key)
 expect "path refused" has "Ошибка: Недопустимый путь файла: ../evil.txt"
 expect "nothing outside the temp folder" [ -z "$(find "$case" -name evil.txt ! -path "$case/www/*")" ]
 expect "error logged" grep -qF "Недопустимый путь файла" "$case/install/update_error.log"
+rm "$case/install/update_error.log"
 echo '{ "Version": "2", "Files": [ "missing.txt" ] }' >"$case/www/launcher/version.json"
 out+=$(updater key)
 expect "404 reported" has "Ошибка: Response status code does not indicate success: 404"
