@@ -23,7 +23,7 @@ internal class Program
                 foreach (var p in Process.GetProcessesByName("WelneVelLauncher.Desktop"))
                 {
                     p.Kill();
-                    p.WaitForExit(0);
+                    p.WaitForExit();
                 }
 
                 await DownloadUpdatesAsync(config, version);
@@ -133,8 +133,11 @@ internal class Program
             var task2 = client.GetAsync("http://captive.apple.com/hotspot-detect.html");
 
             var completed = await Task.WhenAny(task1, task2);
+            // Если первый сайт не ответил успешно, ждём второй
+            if (!completed.IsCompletedSuccessfully || !completed.Result.IsSuccessStatusCode)
+                completed = completed == task1 ? task2 : task1;
 
-            var response = completed.Result;
+            var response = await completed;
             return response.IsSuccessStatusCode;
         }
         catch

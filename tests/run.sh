@@ -21,7 +21,7 @@ serve() {
 
 updater() { # $1: plain, or key to run it under a terminal with a key sent
   cd "$case/install" || return
-  export TMPDIR=$case/tmp http_proxy=http://127.0.0.1:$port UPDATE_SERVER_URL=http://127.0.0.1:$port/launcher/
+  export TMPDIR=$case/tmp http_proxy=${proxy:-http://127.0.0.1:$port} UPDATE_SERVER_URL=http://127.0.0.1:$port/launcher/
   if [ "$1" = key ]; then printf 'x' | script -qec ./Updater /dev/null; else ./Updater; fi 2>&1
 }
 
@@ -70,6 +70,24 @@ echo '{ "Version": "2", "Files": [ "missing.txt" ] }' >"$case/www/launcher/versi
 out+=$(updater key)
 expect "404 reported" has "Ошибка: Response status code does not indicate success: 404"
 expect "404 logged" grep -qF "404" "$case/install/update_error.log"
+finish
+
+fresh probe # one connectivity endpoint fails at once, the other answers later: still online
+serve
+exec 3< <(python3 -c '
+import socket, threading, time
+def answer(c):
+    if b"captive.apple.com" in c.recv(4096): return c.close()
+    time.sleep(0.5)
+    c.sendall(b"HTTP/1.1 204 No Content\r\nContent-Length: 0\r\n\r\n")
+s = socket.create_server(("127.0.0.1", 0))
+s.settimeout(5)
+print(s.getsockname()[1], flush=True)
+while True: threading.Thread(target=answer, args=(s.accept()[0],)).start()
+' 2>/dev/null)
+read -r probe <&3
+out=$(proxy=http://127.0.0.1:$probe no_proxy=127.0.0.1 updater plain)
+expect "online" has "Найдена новая версия: 1.0.1"
 finish
 
 echo "$passed passed, $failed failed"
