@@ -14,7 +14,7 @@ internal class Program
             Console.WriteLine("=== WelneVel Launcher Updater ===");
             if (await HasInternetAccessAsync())
             {
-                var config = SetConfig();
+                var config = CreateConfig();
 
                 var version = await GetVersionInfoAsync(config.ServerUrl);
                 Console.WriteLine($"Найдена новая версия: {version.Version}");
@@ -46,7 +46,7 @@ internal class Program
         }
     }
 
-    private static Config SetConfig()
+    private static Config CreateConfig()
     {
         return new Config
         {
